@@ -300,7 +300,7 @@ impl State {
     /// and Quit follows.
     fn save(&mut self, target: Option<PathBuf>, then_quit: bool) {
         self.quitting = then_quit;
-        if self.doc().map_or(true, |d| d.loading.is_some()) {
+        if self.doc().map_or(true, |d| d.loading.is_some()) || (then_quit && target.is_none()) {
             return self.finish_quit();
         }
         let path = match target.or_else(|| self.doc().unwrap().path.clone()) {
