@@ -84,6 +84,13 @@ public sealed class SliceEngine : IDisposable
     public event Action<TreeInfo>? TreeChanged;
     public event Action<InvestigationInfo?>? InvestigationChanged;
 
+    public unsafe SliceEngine(DispatcherQueue ui)
+    {
+        _ui = ui;
+        _self = GCHandle.Alloc(this);
+        _session = slice_session_open(&OnUpdate, GCHandle.ToIntPtr(_self));
+    }
+
     /// <summary>
     /// Send a request by type and fields; nothing is sent without an open session.
     /// Encoding happens here; callers never deal with JSON.
@@ -148,6 +155,15 @@ public sealed class SliceEngine : IDisposable
             if ((int)written == required) return Encoding.UTF8.GetString(output);
         }
         return "{}";
+    }
+
+    /// <summary>The languages the status-bar menu offers, read with the same size query.</summary>
+    public static unsafe string[] LanguageChoices()
+    {
+        var required = (int)slice_language_choices(null, 0);
+        var output = new byte[required];
+        fixed (byte* p = output) { slice_language_choices(p, (nuint)required); }
+        return JsonSerializer.Deserialize<string[]>(output) ?? [];
     }
 
     public static unsafe bool SaveSettingsJson(string json)

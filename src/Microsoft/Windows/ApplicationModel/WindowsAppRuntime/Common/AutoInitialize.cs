@@ -3,7 +3,7 @@
  */
 namespace Microsoft.Windows.ApplicationModel.WindowsAppRuntime.Common
 {
-    using System.Runtime.CompilerServices;
+    using global::System.Runtime.CompilerServices;
 
     internal class AutoInitialize
     {
