@@ -113,6 +113,19 @@ struct Syntax {
     preprocessor: bool,
 }
 
+/// What most languages share; each syntax below says how it differs.
+const C_LIKE: Syntax = Syntax {
+    keywords: &[],
+    types: &[],
+    line_comments: &["//"],
+    block_comments: true,
+    quotes: b"\"'",
+    ignore_case: false,
+    keys: false,
+    lifetimes: false,
+    preprocessor: false,
+};
+
 const C_TYPES: &[&str] = &["bool", "char", "double", "float", "int", "long", "short", "void", "unsigned", "signed", "auto", "size_t"];
 
 static CSHARP: Syntax = Syntax {
@@ -124,13 +137,8 @@ static CSHARP: Syntax = Syntax {
         "switch", "this", "throw", "true", "try", "typeof", "using", "var", "virtual", "when", "where", "while", "yield",
     ],
     types: &["bool", "byte", "char", "decimal", "double", "float", "int", "long", "object", "sbyte", "short", "string", "uint", "ulong", "ushort", "void", "nint", "nuint"],
-    line_comments: &["//"],
-    block_comments: true,
-    quotes: b"\"'",
-    ignore_case: false,
-    keys: false,
-    lifetimes: false,
     preprocessor: true,
+    ..C_LIKE
 };
 
 static CPP: Syntax = Syntax {
@@ -141,13 +149,8 @@ static CPP: Syntax = Syntax {
         "try", "typedef", "typename", "union", "using", "virtual", "volatile", "while",
     ],
     types: C_TYPES,
-    line_comments: &["//"],
-    block_comments: true,
-    quotes: b"\"'",
-    ignore_case: false,
-    keys: false,
-    lifetimes: false,
     preprocessor: true,
+    ..C_LIKE
 };
 
 static RUST: Syntax = Syntax {
@@ -157,13 +160,8 @@ static RUST: Syntax = Syntax {
         "struct", "super", "trait", "true", "type", "unsafe", "use", "where", "while",
     ],
     types: &["bool", "char", "f32", "f64", "i8", "i16", "i32", "i64", "i128", "isize", "str", "u8", "u16", "u32", "u64", "u128", "usize"],
-    line_comments: &["//"],
-    block_comments: true,
-    quotes: b"\"'",
-    ignore_case: false,
-    keys: false,
     lifetimes: true,
-    preprocessor: false,
+    ..C_LIKE
 };
 
 static PYTHON: Syntax = Syntax {
@@ -175,11 +173,7 @@ static PYTHON: Syntax = Syntax {
     types: &["bool", "bytes", "dict", "float", "int", "list", "object", "set", "str", "tuple"],
     line_comments: &["#"],
     block_comments: false,
-    quotes: b"\"'",
-    ignore_case: false,
-    keys: false,
-    lifetimes: false,
-    preprocessor: false,
+    ..C_LIKE
 };
 
 static JAVASCRIPT: Syntax = Syntax {
@@ -190,25 +184,16 @@ static JAVASCRIPT: Syntax = Syntax {
         "type", "typeof", "undefined", "var", "void", "while", "yield",
     ],
     types: &["any", "boolean", "number", "string", "unknown", "never", "object"],
-    line_comments: &["//"],
-    block_comments: true,
     quotes: b"\"'`",
-    ignore_case: false,
-    keys: false,
-    lifetimes: false,
-    preprocessor: false,
+    ..C_LIKE
 };
 
 static JSON: Syntax = Syntax {
     keywords: &["true", "false", "null"],
-    types: &[],
-    line_comments: &["//"],
     block_comments: false,
     quotes: b"\"",
-    ignore_case: false,
     keys: true,
-    lifetimes: false,
-    preprocessor: false,
+    ..C_LIKE
 };
 
 static SQL: Syntax = Syntax {
@@ -220,12 +205,9 @@ static SQL: Syntax = Syntax {
     ],
     types: &["bigint", "bit", "blob", "char", "date", "datetime", "decimal", "float", "int", "integer", "nvarchar", "real", "text", "varchar"],
     line_comments: &["--"],
-    block_comments: true,
     quotes: b"'\"",
     ignore_case: true,
-    keys: false,
-    lifetimes: false,
-    preprocessor: false,
+    ..C_LIKE
 };
 
 static SHELL: Syntax = Syntax {
@@ -233,14 +215,9 @@ static SHELL: Syntax = Syntax {
         "case", "do", "done", "elif", "else", "esac", "exit", "export", "fi", "for", "function", "if", "in", "local",
         "return", "then", "until", "while",
     ],
-    types: &[],
     line_comments: &["#"],
     block_comments: false,
-    quotes: b"\"'",
-    ignore_case: false,
-    keys: false,
-    lifetimes: false,
-    preprocessor: false,
+    ..C_LIKE
 };
 
 fn is_word(b: u8) -> bool {

@@ -103,6 +103,8 @@ pub struct State {
     /// One-off updates (CopyText, SaveRequest, Quit) sent after the state updates.
     pub events: Vec<(u32, String)>,
     pub tx: Sender<Msg>,
+    /// The rows the editor view last asked for.
+    rows: usize,
     next_id: u64,
     untitled: usize,
     sent: [Option<String>; 5],
@@ -133,6 +135,7 @@ impl State {
             quitting: false,
             events: Vec::new(),
             tx,
+            rows: 40,
             next_id: 1,
             untitled: 0,
             sent: Default::default(),
@@ -194,9 +197,13 @@ impl State {
             "CloseTab" => self.close_tab(usize_field(req, "index")),
             "Save" => self.save(str_field(req, "target").map(PathBuf::from), bool_field(req, "then_quit")),
             "Viewport" => {
+                // One editor view shows every document, so each takes the rows it asks for.
+                self.rows = usize_field(req, "rows").max(1);
+                for doc in &mut self.docs {
+                    doc.rows = self.rows;
+                }
                 if let Some(doc) = self.doc_mut() {
                     doc.first_line = usize_field(req, "first_line").min(doc.lines.len() - 1);
-                    doc.rows = usize_field(req, "rows").max(1);
                 }
             }
             "Text" => editing::text(self, req),
@@ -229,7 +236,13 @@ impl State {
         self.untitled += 1;
         let label = if self.untitled == 1 { "Untitled".to_string() } else { format!("Untitled {}", self.untitled) };
         let id = self.next_id();
-        self.docs.push(Document::new(id, label, None, Vec::new(), cfg!(windows)));
+        self.push(Document::new(id, label, None, Vec::new(), cfg!(windows)));
+    }
+
+    /// Adds a document as the active tab.
+    fn push(&mut self, mut doc: Document) {
+        doc.rows = self.rows;
+        self.docs.push(doc);
         self.active = self.docs.len() - 1;
     }
 
@@ -262,8 +275,7 @@ impl State {
                 Err(e) => return self.message = format!("Could not open {}: {}", path.display(), e),
             }
         }
-        self.docs.push(doc);
-        self.active = self.docs.len() - 1;
+        self.push(doc);
     }
 
     fn loaded(&mut self, id: u64, result: Result<Vec<u8>, String>) {

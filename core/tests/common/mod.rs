@@ -1,6 +1,6 @@
 //! Drives a core session through its C entry points, as SliceEngine.cs does, and collects the
 //! updates that its callback receives.
-#![allow(dead_code)]
+#![allow(dead_code, unused_imports)]
 use serde_json::Value;
 use slice_ffi::ffi::{slice_session_close, slice_session_open, slice_session_send};
 use slice_ffi::session::Session;
