@@ -51,7 +51,7 @@ impl Core {
         let mut updates = self.inbox.updates.lock().unwrap();
         loop {
             let count = updates.len();
-            let (next, timeout) = self.inbox.arrived.wait_timeout(updates, Duration::from_millis(60)).unwrap();
+            let (next, timeout) = self.inbox.arrived.wait_timeout(updates, Duration::from_millis(80)).unwrap();
             updates = next;
             if timeout.timed_out() && updates.len() == count {
                 return;
