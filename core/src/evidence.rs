@@ -102,9 +102,8 @@ pub fn investigation(state: &State) -> Option<Value> {
     }
     let doc = state.doc()?;
     let lines = collected(state, doc, true, true);
-    let context = state.evidence_context.min(MAX_CONTEXT);
     let mut rows = Vec::new();
-    for (start, end) in groups(&lines, context, doc.lines.len()) {
+    for (start, end) in groups(&lines, state.evidence_context, doc.lines.len()) {
         for line in start..=end {
             rows.push(json!({
                 "line": line,
