@@ -5,17 +5,10 @@ use crate::document::{Document, Pos};
 use crate::session::{bool_field, str_field, usize_field, State, COPY_TEXT};
 use serde_json::{json, Value};
 
-/// Text: typing, Enter ("\n") and Tab ("    ") insert at the cursor, replacing the selection.
+/// Text and Paste: typing, Enter ("\n"), Tab ("    ") or the clipboard's text (CRLF already
+/// turned to LF by the shell) inserted at the cursor as one undoable step, replacing the selection.
 pub fn text(state: &mut State, req: &Value) {
-    insert(state, str_field(req, "text").unwrap_or(""));
-}
-
-/// Paste: the clipboard's text (CRLF already turned to LF by the shell) as one undoable step.
-pub fn paste(state: &mut State, req: &Value) {
-    insert(state, str_field(req, "text").unwrap_or(""));
-}
-
-fn insert(state: &mut State, text: &str) {
+    let text = str_field(req, "text").unwrap_or("");
     let version = state.next_id();
     let Some(doc) = state.editable() else { return };
     // An empty text would only add an empty undo step, unless it replaces a selection.

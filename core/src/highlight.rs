@@ -261,7 +261,7 @@ fn code(syntax: &Syntax, text: &str, out: &mut Runs) {
             }
             out.push(&text[start..i], KEYWORD);
         } else if syntax.quotes.contains(&b) {
-            if syntax.lifetimes && b == b'\'' && !is_char_literal(&bytes[i..]) {
+            if syntax.lifetimes && b == b'\'' && !is_char_literal(rest) {
                 out.push("'", OPERATOR);
                 i += 1;
                 continue;
@@ -304,19 +304,15 @@ fn code(syntax: &Syntax, text: &str, out: &mut Runs) {
     }
 }
 
-/// Whether a ' starts a character literal ('x' or '\n') rather than a Rust lifetime ('a).
-fn is_char_literal(bytes: &[u8]) -> bool {
-    if bytes.get(1) == Some(&b'\\') {
-        return true;
+/// Whether the ' that starts `rest` opens a character literal ('x' or '\n') rather than a Rust
+/// lifetime ('a): an escape, or one scalar and then the closing quote.
+fn is_char_literal(rest: &str) -> bool {
+    let mut chars = rest[1..].chars();
+    match chars.next() {
+        Some('\\') => true,
+        Some(_) => chars.next() == Some('\''),
+        None => false,
     }
-    // One scalar, then the closing quote.
-    let len = bytes.get(1).map_or(1, |&b| match b {
-        0xF0.. => 4,
-        0xE0.. => 3,
-        0xC0.. => 2,
-        _ => 1,
-    });
-    bytes.get(1 + len) == Some(&b'\'')
 }
 
 /// Styles markup: comments, tag names, attribute names, attribute values and entities. A line

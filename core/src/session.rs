@@ -206,8 +206,7 @@ impl State {
                     doc.first_line = usize_field(req, "first_line").min(doc.lines.len() - 1);
                 }
             }
-            "Text" => editing::text(self, req),
-            "Paste" => editing::paste(self, req),
+            "Text" | "Paste" => editing::text(self, req),
             "Command" => editing::command(self, req),
             "PlaceCursor" => editing::place_cursor(self, req),
             "Chord" => editing::chord(self, req),
