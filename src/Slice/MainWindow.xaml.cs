@@ -1269,6 +1269,12 @@ public sealed partial class MainWindow : Window
         // Cancel must be set before the first await, because the async void handler returns to
         // AppWindow at that await and the close decision is read then.
         args.Cancel = true;
+        // While a dialog shows (this prompt from an earlier press, or another one), a second
+        // ShowAsync would throw, so the window just stays open.
+        if (VisualTreeHelper.GetOpenPopupsForXamlRoot(Content.XamlRoot).Any(p => p.Child is ContentDialog))
+        {
+            return;
+        }
         var dialog = new ContentDialog
         {
             XamlRoot = Content.XamlRoot,

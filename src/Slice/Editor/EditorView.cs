@@ -191,10 +191,13 @@ public sealed class EditorView : UserControl
   /// </summary>
   public void SetViewport(ViewportInfo view)
   {
+    // Only a caret that moved is brought into view, so a horizontal scroll survives the viewports
+    // that vertical scrolling asks for.
+    var caretMoved = view.CursorLine != _view.CursorLine || view.CursorColumn != _view.CursorColumn;
     _view = view;
     if (view.FirstLine != _firstLine) _firstLine = view.FirstLine;
     // Adjusts _hOffset before SyncScrollBars, so the clamped offset and the bar agree.
-    KeepCaretInView();
+    if (caretMoved) KeepCaretInView();
     SyncScrollBars();
     RestartBlink();
     _canvas.Invalidate();

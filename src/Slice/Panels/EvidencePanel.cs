@@ -255,7 +255,8 @@ public sealed class EvidencePanel : UserControl
         foreach (var (title, matches, bookmarks) in kinds)
         {
             var item = new MenuFlyoutItem { Text = title };
-            item.Click += (_, _) => ExportRequested?.Invoke(matches, bookmarks, (int)_context.Value);
+            // A cleared box (NaN) exports no context lines.
+            item.Click += (_, _) => ExportRequested?.Invoke(matches, bookmarks, double.IsNaN(_context.Value) ? 0 : (int)_context.Value);
             menu.Items.Add(item);
         }
         return menu;
