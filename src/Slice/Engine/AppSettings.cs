@@ -10,7 +10,7 @@ using System.Text.Json.Nodes;
 namespace Slice.Engine;
 
 /// <summary>The options-file document, read and written through the engine with
-/// a JsonNode underneath (PLAN.md §9.1).</summary>
+/// a JsonNode underneath.</summary>
 public sealed class AppSettings
 {
     private readonly JsonObject _json;
@@ -59,7 +59,7 @@ public sealed class AppSettings
     /// open.</summary>
     public bool SidebarOpen { get => _json["sidebar_open"] is JsonValue v && v.TryGetValue<bool>(out var b) ? b : true; set => _json["sidebar_open"] = value; }
 
-    // ----- session restore (PLAN.md §8.2) -----
+    // ----- session restore -----
 
     /// <summary>The paths of every saved document that was open at last exit.</summary>
     public string[] Session
@@ -79,7 +79,7 @@ public sealed class AppSettings
     /// <summary>Which of those was active, as an index into <see cref="Session"/>.</summary>
     public int ActiveTab { get => GetInt("active_tab"); set => _json["active_tab"] = Math.Max(0, value); }
 
-    // ----- folder tree (PLAN.md §4.1) -----
+    // ----- folder tree -----
 
     /// <summary>The folder the sidebar shows, or null when none was open.</summary>
     public string? Folder { get => GetString("folder"); set => _json["folder"] = value; }

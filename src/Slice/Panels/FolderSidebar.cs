@@ -31,8 +31,7 @@ public sealed class TreeItem(int index, FileRowInfo row)
     public FileRowInfo Row { get; } = row;
 }
 
-/// <summary>The folder sidebar: a non-modal file tree for the open folder
-/// (PLAN.md §4.1 — Explorer pattern).</summary>
+/// <summary>The folder sidebar: a non-modal file tree for the open folder.</summary>
 public sealed class FolderSidebar : UserControl
 {
     private readonly SliceEngine _engine;
