@@ -195,7 +195,7 @@ public sealed class EditorView : UserControl
     // that vertical scrolling asks for.
     var caretMoved = view.CursorLine != _view.CursorLine || view.CursorColumn != _view.CursorColumn;
     _view = view;
-    if (view.FirstLine != _firstLine) _firstLine = view.FirstLine;
+    _firstLine = view.FirstLine;
     // Adjusts _hOffset before SyncScrollBars, so the clamped offset and the bar agree.
     if (caretMoved) KeepCaretInView();
     SyncScrollBars();
@@ -445,7 +445,7 @@ public sealed class EditorView : UserControl
     if (r >= 0 && r < _view.Rows.Length)
       return (line, Layout(_view.Rows[r].Text).ColumnAt(cell));
 
-    // Rows the host has not yet returned hit-test by a rough estimate.
+    // Rows the engine has not yet returned hit-test by a rough estimate.
     return (line, cell);
   }
 
@@ -660,15 +660,15 @@ public sealed class EditorView : UserControl
         // Run lengths are counted in scalars and mapped to UTF-16 offsets in Display, because
         // SetColor counts code units. Example: a run of tab then "x" covers scalars 0..2 and code
         // units 0..5.
-        int charIndex = 0;
+        int scalarIndex = 0;
         foreach (Run run in info.Runs)
         {
-          var count = CountChars(run.Text);
-          var start = layout.Utf16Index(charIndex);
-          int end = layout.Utf16Index(charIndex + count);
+          var count = CountScalars(run.Text);
+          var start = layout.Utf16Index(scalarIndex);
+          int end = layout.Utf16Index(scalarIndex + count);
           if (end > start)
             text.SetColor(start, end - start, _palette.ForStyle(run.Style));
-          charIndex += count;
+          scalarIndex += count;
         }
       }
 
@@ -686,32 +686,30 @@ public sealed class EditorView : UserControl
 
     // The gutter is painted over the text so that scrolled-out text never bleeds in.
     session.FillRectangle(0, 0, gutterWidth, (float)sender.ActualHeight, _palette.Background);
+    for (int row = 0; row < _view.Rows.Length; row++)
     {
-      for (int row = 0; row < _view.Rows.Length; row++)
-      {
-        var line = _view.FirstLine + row;
-        // Padding rows past the end get no number, and an empty document still shows 1.
-        if (line >= Math.Max(_totalLines, 1)) break;
+      var line = _view.FirstLine + row;
+      // Padding rows past the end get no number, and an empty document still shows 1.
+      if (line >= Math.Max(_totalLines, 1)) break;
 
-        var active = row == caretRow;
-        // Right-aligned in a box ending 14 DIPs before the gutter edge; the caret's line uses the
-        // text colour.
-        session.DrawText(
-          (line + 1).ToString(),
-          0,
-          row * _lineHeight + _textTop,
-          gutterWidth - 14,
-          _lineHeight,
-          active ? _palette.Text : _palette.LineNumber,
-          _gutterFormat);
-      }
+      var active = row == caretRow;
+      // Right-aligned in a box ending 14 DIPs before the gutter edge; the caret's line uses the
+      // text colour.
+      session.DrawText(
+        (line + 1).ToString(),
+        0,
+        row * _lineHeight + _textTop,
+        gutterWidth - 14,
+        _lineHeight,
+        active ? _palette.Text : _palette.LineNumber,
+        _gutterFormat);
     }
   }
 
   /// <summary>
   /// Counts scalars, the unit in which run lengths are compared with RowLayout indices.
   /// </summary>
-  static int CountChars(string s)
+  static int CountScalars(string s)
   {
     int count = 0;
     foreach (var _ in s.EnumerateRunes()) count++;
@@ -722,7 +720,7 @@ public sealed class EditorView : UserControl
   // Positions are three different things
   // ---------------------------------------------------------------------
   //
-  // The host speaks UTF‑32 scalars. The editor speaks columns — one per
+  // The engine speaks UTF‑32 scalars. The editor speaks columns — one per
   // display cell, with tabs expanded to the next stop of four. And
   // `CanvasTextLayout` speaks UTF‑16 code units. A rocket emoji is
   // one scalar, one column and two code units; confusing any of these three
@@ -759,21 +757,21 @@ public sealed class EditorView : UserControl
     /// </summary>
     public int Columns => Cells[^1];
 
-    public int DisplayColumn(int charIndex)
+    public int DisplayColumn(int scalarIndex)
     {
-      if (charIndex <= 0) return 0;
+      if (scalarIndex <= 0) return 0;
       // Cells stops at the end of the text, which excludes a trailing line
       // break — but the caret can still sit there.
-      if (charIndex < Cells.Length) return Cells[charIndex];
+      if (scalarIndex < Cells.Length) return Cells[scalarIndex];
       // Past the end, each extra index adds one cell: with Length 5 and Columns 8, index 6 gives
       // 9.
-      return Columns + (charIndex - Length);
+      return Columns + (scalarIndex - Length);
     }
 
     /// <summary>
     /// Out-of-range indices map to the start or the end of Display.
     /// </summary>
-    public int Utf16Index(int charIndex) => Utf16[Math.Clamp(charIndex, 0, Utf16.Length - 1)];
+    public int Utf16Index(int scalarIndex) => Utf16[Math.Clamp(scalarIndex, 0, Utf16.Length - 1)];
 
     public int ColumnAt(int cell)
     {
