@@ -39,7 +39,7 @@ public sealed class AppSettings
 
     public bool Save() => SliceEngine.SaveSettingsJson(_json.ToJsonString());
 
-    /// <summary>The stored theme name, for matching against <see cref="Palette.All"/>.</summary>
+    /// <summary>The stored theme name, for matching against <see cref="Theming.Palette.All"/>.</summary>
     public string Theme { get => GetString("theme") ?? "dark"; set => _json["theme"] = value; }
 
     /// <summary>

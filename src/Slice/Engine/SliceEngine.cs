@@ -29,7 +29,7 @@ namespace Slice.Engine;
 /// </summary>
 public sealed class SliceEngine : IDisposable
 {
-    // Must stay in lockstep with src/ffi.rs.
+    // Must stay in lockstep with core/src/ffi.rs.
     private const uint UpdateTabs = 1, UpdateStatus = 2, UpdateViewport = 3,
                        UpdateInvestigation = 4, UpdateCopyText = 5, UpdateSaveRequest = 6,
                        UpdateQuit = 7, UpdateTree = 8;

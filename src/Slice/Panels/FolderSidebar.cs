@@ -143,7 +143,7 @@ public sealed class FolderSidebar : UserControl
         SetTree(TreeInfo.Empty);
     }
 
-    /// <summary>The folder being shown, for tests.</summary>
+    /// <summary>The tree being shown, whose folder MainWindow saves with the session.</summary>
     public TreeInfo Tree { get; private set; } = TreeInfo.Empty;
 
     /// <summary>The header's open-folder button was clicked.</summary>
